@@ -798,8 +798,8 @@ public class ClientHttpApi : IAsyncDisposable
                     loadOk.origin?.FromGit is { } originFromGit
                     ?
                     new Reactor.AppSourceResolutionStruct(
-                        urlsAvailableToFetchFirstCommit: [originFromGit.urlInFirstParentCommitWithSameValueAtThisPath],
-                        firstCommitWithContentMaybe:
+                        addressesCloserToSource: [originFromGit.urlInFirstParentCommitWithSameValueAtThisPath],
+                        gitCommitCloserToSource:
                             Maybe.NothingFromNull(
                                 new Reactor.GitCommitContentWithHashStruct(
                                     hash: originFromGit.firstParentCommitWithSameTree.commitHash,
@@ -891,11 +891,11 @@ public class ClientHttpApi : IAsyncDisposable
                 [.. startPlaySession.sessionConfig.config.pauseBotKeyCodes.Cast<UserInterface.KeyboardKeyName>()],
                 environmentProgram: environmentProgram,
                 detailedSessionRecording: startPlaySession.sessionConfig.config.detailedSessionRecording,
-                mapNotificationTextDelegate: null,
+                override_request_to_botlab_agent_host: null,
                 sessionCustomName: startPlaySession.sessionConfig.sessionId,
                 windowsForPlayer: windowsForPlayer,
-                recordingFileStore: new FileStoreFromSystemIOFile(ClientProgram.PlaySessionRecordingDestination),
-                inputFocusScheduling: interProcessCommunication))
+                sessionsFileStore: new FileStoreFromSystemIOFile(ClientProgram.PlaySessionRecordingDestination),
+                interProcessCommunication: interProcessCommunication))
             .Map(session =>
             {
                 // Disposed again because the field is read here, after the possibly long
@@ -1263,19 +1263,19 @@ public class ClientHttpApi : IAsyncDisposable
                 PlaySession.PlaySessionWithBot.PrepareRun(
                     prepareBotOk,
                     ClientProgram.GetFileFromHashSHA256,
-                    argumentsFromUser: "",
-                    onlineSessionKey: null,
+                    botSettings: "",
+                    keyToStartOnlineSession: null,
                     sessionLengthLimit: System.TimeSpan.FromMinutes(9999), // play a very long time
                     pauseBotKeys: [UserInterface.KeyboardKeyName.CTRL], // use CTRL key to pause the session after the client and the game lost focus
                     new PlaySession.EnvironmentProgram(
                         "environment-to-ignore-bot-actions",
                         [new BotInterface.AgentEvent(0, new BotInterface.AgentEventAtTime.BotSettingsChangedEvent(""))]),
                     detailedSessionRecording: false, // no need to store session time line images.
-                    mapNotificationTextDelegate: null,
+                    override_request_to_botlab_agent_host: null,
                     "fake-session-to-test-bot-settings-" + botIdDisplayText + "-" + DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH-mm-ss"),
                     windowsForPlayer: WindowsForPlayerStub.Instance,
-                    recordingFileStore: PlaySessionWithBot.DiscardingEmptyFileStore,
-                    inputFocusScheduling: new InterProcessCommunication.DiscardingInterProcessCommunication()
+                    sessionsFileStore: PlaySessionWithBot.DiscardingEmptyFileStore,
+                    interProcessCommunication: new InterProcessCommunication.DiscardingInterProcessCommunication()
                     ))
                 .Map(newPlaySession =>
                 {
@@ -1385,11 +1385,11 @@ public class ClientHttpApi : IAsyncDisposable
         {
             var playSessionBetweenSteps = playSession;
 
-            // Every tick uses the same task id with idempotencyOnTaskId set.
+            // Every tick runs under the same task origin and is logged only when it fails.
             playSessionBetweenSteps?.RunOtherTask(
-                taskId: "continue-session-timer",
-                task: () => playSessionBetweenSteps.ContinueSession(this.pauseBot, explicitContinueFunction: null),
-                idempotencyOnTaskId: true);
+                taskOrigin: "continue-session-timer",
+                action: () => playSessionBetweenSteps.ContinueSession(this.pauseBot, overrideUserConfirmedNotFinished: null),
+                appendLogEntryOnlyIfTaskFails: true);
         });
     }
 

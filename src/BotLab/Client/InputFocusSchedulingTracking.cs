@@ -7,7 +7,7 @@
  * instance's port-test answer.
  */
 using BotLab.Client.DotNetPlatform;
-using BotLab.Client.GUI.EventToElmApp;
+using static BotLab.Client.GUI.EventToElmApp;
 using BotLab.Client.InterProcessCommunication;
 using Pine;
 using System;

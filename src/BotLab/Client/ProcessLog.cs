@@ -44,7 +44,7 @@ public class ProcessLog
     public static async System.Threading.Tasks.Task<bool> AppendLogEntryAsync(
         string message,
         bool flush,
-        Action<Exception> onException)
+        Action<Exception>? onException = null)
     {
         try
         {

@@ -7,6 +7,7 @@ using BotLab.Client.BotInterface;
 using Pine;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace BotLab.Client;
 

@@ -14,6 +14,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Windows.Controls;
 using BotLab.Client.BotInterface;
 using System.Windows.Threading;
@@ -163,7 +164,7 @@ public partial class WindowsForPlayerControl : UserControl, IWindowsForPlayer, I
         MethodOnWindow methodOnWindow,
         CancellationToken cancellationToken)
     {
-        return await
+        return await (
             methodOnWindow switch
             {
                 MethodOnWindow.CloseWindowMethod =>
@@ -178,7 +179,7 @@ public partial class WindowsForPlayerControl : UserControl, IWindowsForPlayer, I
                 throw new NotSupportedException(),
                 _ =>
                 throw new NotSupportedException(),
-            };
+            });
     }
 
     /// <summary>

@@ -33,8 +33,7 @@ using BotLab.Client.InterProcessCommunication;
 using BotLab.Client.BotInterface;
 using BotLab.Client.ProgramCodeModel;
 using BotLab.Client.DotNetPlatform;
-using BotLab.Client.GUI.EventToElmApp;
-using BotLabClient;
+using static BotLab.Client.GUI.EventToElmApp;
 
 namespace BotLab.Client.PlaySession;
 
@@ -548,8 +547,8 @@ public class PlaySessionWithBot : IDisposable
             new PlaySessionLogEntry
             {
                 LoadBotResult = new PlaySessionLogEntry.LoadBotResultStructure(
-                    SourceSpecifiedByUser: botSource?.inputAddress,
-                    BotHash: preparedPlaySession.bot.botId)
+                    botSourceInputAddress: botSource?.inputAddress,
+                    botId: preparedPlaySession.bot.botId)
             });
 
         // Stores the exact bot code as a zip named by its hash, so the recording can be replayed
@@ -617,7 +616,7 @@ public class PlaySessionWithBot : IDisposable
                         var requestToReactorResult =
                         PlaySessionReactor.RequestToReactor(
                             new RunAppRequestStruct.StartOnlineSessionRequest(
-                                new StartOnlineSessionRequestStruct(Name: sessionCustomName, preparedPlaySession.bot.botId, botSource: Maybe.NothingFromNull(botSourceIsPublic ? botSource : null), preparedPlaySession.keyToStartOnlineSession, botProgramProperties))).Result;
+                                new StartOnlineSessionRequestStruct(sessionCustomName: sessionCustomName, preparedPlaySession.bot.botId, botSource: Maybe.NothingFromNull(botSourceIsPublic ? botSource : null), preparedPlaySession.keyToStartOnlineSession, botProgramProperties))).Result;
 
                         // A server rejection aborts preparation with the server's error text,
                         // before any bot state is initialized.
@@ -639,7 +638,7 @@ public class PlaySessionWithBot : IDisposable
                         appendLogEntry(
                             new PlaySessionLogEntry
                             {
-                                StartedOnlineSession = new PlaySessionLogEntry.StartedOnlineSessionStructure(OnlineSessionId: onlineSessionId)
+                                StartedOnlineSession = new PlaySessionLogEntry.StartedOnlineSessionStructure(onlineSessionId: onlineSessionId)
                             });
                     }
                     catch (Exception startOnlineSessionException)
@@ -654,10 +653,10 @@ public class PlaySessionWithBot : IDisposable
                     new PlaySessionLogEntry
                     {
                         RunBotConfiguration = new PlaySessionLogEntry.RunBotConfigurationStructure(
-                            BotProgramSource: botSource?.inputAddress,
-                            InitialBotSettings: preparedPlaySession.initialBotSettings,
-                            OnlineSessionId: onlineSessionId is not null,
-                            DetailedSessionRecording: preparedPlaySession.detailedSessionRecording)
+                            botSourceInputAddress: botSource?.inputAddress,
+                            botSettings: preparedPlaySession.initialBotSettings,
+                            onlineSession: onlineSessionId is not null,
+                            detailedSessionRecording: preparedPlaySession.detailedSessionRecording)
                     });
 
                 // The built-in host request handler always throws. An override receives it and may
@@ -675,7 +674,7 @@ public class PlaySessionWithBot : IDisposable
                 // Passed to every helper process created during the session, so scripts can reach
                 // the agent host handler.
                 var scriptGlobals = new VolatileProcessScriptGlobals(
-                    request_to_botlab_agent_host: request_to_botlab_agent_host);
+                    ____request_to_rennodex_agent_host____: request_to_botlab_agent_host);
 
                 // The event queue starts with the prepared initial events; live events are
                 // appended behind them as the session runs.
@@ -903,10 +902,10 @@ public class PlaySessionWithBot : IDisposable
                             new PlaySessionLogEntry
                             {
                                 ReleasedInputFocus = new PlaySessionLogEntry.ReleasedInputFocusStructure(
-                                    AcquiredInputFocus: acquiredInputFocusLogEntry,
-                                    ReleaseEndMachineTimeMilliseconds: releaseEndMachineTime,
-                                    HoldDurationMilliseconds: startReleaseMachineTime - acquiredInputFocusLogEntry?.acquireBeginMachineTimeMilliseconds,
-                                    FullCycleDurationMilliseconds: releaseEndMachineTime - acquiredInputFocusLogEntry?.acquireBeginMachineTimeMilliseconds)
+                                    acquisitionEntry: acquiredInputFocusLogEntry,
+                                    releaseEndMachineTimeMilliseconds: releaseEndMachineTime,
+                                    timespanFromAcquisitionToReleaseMinMilliseconds: startReleaseMachineTime - acquiredInputFocusLogEntry?.acquireBeginMachineTimeMilliseconds,
+                                    timespanFromAcquisitionToReleaseMaxMilliseconds: releaseEndMachineTime - acquiredInputFocusLogEntry?.acquireBeginMachineTimeMilliseconds)
                             });
                     }
                 });
@@ -988,10 +987,10 @@ public class PlaySessionWithBot : IDisposable
                         new PlaySessionLogEntry
                         {
                             ProcessAgentEventReport = new PlaySessionLogEntry.ProcessAgentEventReportStruct(
-                                ProcessAgentEventAgeMilliseconds: sessionClock.ElapsedMilliseconds,
-                                EventTime: eventTime,
+                                timeInSessionMilli: sessionClock.ElapsedMilliseconds,
+                                time: eventTime,
                                 Recording: botStepCore.Recording,
-                                RuntimeExceptionToStringAvoidRepeating: null)
+                                exceptionToString: null)
                         });
 
                     return stepReport;
@@ -1005,10 +1004,10 @@ public class PlaySessionWithBot : IDisposable
                 new PlaySessionLogEntry
                 {
                     ProcessAgentEventReport = new PlaySessionLogEntry.ProcessAgentEventReportStruct(
-                        ProcessAgentEventAgeMilliseconds: sessionClock.ElapsedMilliseconds,
-                        EventTime: eventTime,
+                        timeInSessionMilli: sessionClock.ElapsedMilliseconds,
+                        time: eventTime,
                         Recording: null,
-                        RuntimeExceptionToStringAvoidRepeating: exception.ToString())
+                        exceptionToString: exception.ToString())
                 });
 
             return Result<string, BotStepReport>.err("Failed to process player agent event: " + exception.ToString());
@@ -1117,15 +1116,15 @@ public class PlaySessionWithBot : IDisposable
                     StateAfterEvent: stateAfter,
                     Recording:
                     new PlaySessionLogEntry.ProcessAgentEventRecordingReportStruct(
-                        ProcessAgentEventSerializeTimeMilliseconds: agentResponseSerializeDuration,
-                        AgentResponseSerializeSize: agentResponseSerializeSize,
-                        ProcessingDurationMilliseconds: processingDurationMilliseconds,
-                        ResultingStateSize: resultingStateSize,
-                        ResultingStateEstimateDurationMilliseconds: (int)sizeEstimateStopwatch.ElapsedMilliseconds,
-                        ResultingStateEstimateSerializationError: resultingStateSizeSerializationError,
-                        ResultingStateSizeMovingAverage: resultingStateSizeMovingAverage,
-                        SerializedApplyEventAfterMigrationsResponse: processFromHostRequestOk?.serializedResponse,
-                        ReductionRecord: eventStoreEnqueueReport));
+                        serializeRequestTimeInMilliseconds: agentResponseSerializeDuration,
+                        serializedRequestLength: agentResponseSerializeSize,
+                        processEventTimeInMilliseconds: processingDurationMilliseconds,
+                        estimatedSerializedStateLength: resultingStateSize,
+                        estimateSerializedStateLengthTimeInMilliseconds: (int)sizeEstimateStopwatch.ElapsedMilliseconds,
+                        estimateSerializedStateLengthError: resultingStateSizeSerializationError,
+                        estimatedSerializedStateAverageLength: resultingStateSizeMovingAverage,
+                        serializedResponse: processFromHostRequestOk?.serializedResponse,
+                        EnqueueEventReport: eventStoreEnqueueReport));
             });
     }
 
@@ -1791,9 +1790,9 @@ public class PlaySessionWithBot : IDisposable
             new PlaySessionLogEntry
             {
                 PerformAgentTaskReport = new PlaySessionLogEntry.PerformAgentTaskReportStructure(
-                    StartTaskId: startTask.taskId,
-                    StartTimeInSessionMilli: startTimeInSessionMilli,
-                    DurationMilli: sessionClock.ElapsedMilliseconds - startTimeInSessionMilli)
+                    agentTaskId: startTask.taskId,
+                    startTimeInSessionMilli: startTimeInSessionMilli,
+                    totalDurationMilli: sessionClock.ElapsedMilliseconds - startTimeInSessionMilli)
             });
     }
 

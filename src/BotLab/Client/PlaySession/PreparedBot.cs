@@ -4,7 +4,7 @@
  * optionally starts one fresh build after a failure, then starts the process and reports any
  * exception as an error string.
  */
-using ElmTime.ProcessFromElm019Code;
+using static ElmTime.ProcessFromElm019Code;
 using Pine;
 using System;
 using System.Threading.Tasks;

@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 
-namespace RennoDex.Client.PlaySession;
+namespace BotLab.Client.PlaySession;
 
 public class AppStepPerformanceMetricsReport
 {

@@ -3,7 +3,7 @@
  */
 using System;
 
-namespace RennoDex.Client.PlaySession;
+namespace BotLab.Client.PlaySession;
 
 public record VolatileProcessScriptGlobals(
     Func<string, string> ____request_to_rennodex_agent_host____);

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace RennoDex.Client.PlaySession;
+namespace BotLab.Client.PlaySession;
 
 public record SimplePerformanceMetric(string label, string value)
 {

@@ -6,14 +6,14 @@
 using System;
 using Pine;
 
-namespace RennoDex.Client.InterProcessCommunication;
+namespace BotLab.Client.InterProcessCommunication;
 
 public class DiscardingInterProcessCommunication : IInputFocusScheduling
 {
     public InstanceContactInfo SelfInstanceContactInfo =>
         new(
-            httpServerPortLowest: -1,
-            httpServerPortHighest: -1,
+            processId: -1,
+            httpPort: -1,
             versionId: "invalid-version-id",
             timeOfStartUtc: DateTimeOffset.MinValue);
 

@@ -16,7 +16,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Pine;
 
-namespace RennoDex.Client.PlaySession;
+namespace BotLab.Client.PlaySession;
 
 public class SessionPerformanceMetricsReporter
 {
