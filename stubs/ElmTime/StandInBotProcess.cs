@@ -22,7 +22,8 @@ record StandInBotState(
     long eventsReceivedCount,
     string? settingsText,
     string? lastEventCaseName,
-    long? lastEventTimeInSessionMilli);
+    long? lastEventTimeInSessionMilli,
+    int startTasksIssuedCount);
 
 /// <summary>
 /// Takes JSON-serialized StateShimRequestStruct and returns JSON-serialized StateShimResponseStruct,
@@ -86,7 +87,8 @@ class StandInBotProcess : IDisposableProcessWithStringInterface
                     eventsReceivedCount: 0,
                     settingsText: null,
                     lastEventCaseName: null,
-                    lastEventTimeInSessionMilli: null)),
+                    lastEventTimeInSessionMilli: null,
+                    startTasksIssuedCount: 0)),
 
             "processEvent" =>
             apply.arguments.stateArgument switch
@@ -104,7 +106,8 @@ class StandInBotProcess : IDisposableProcessWithStringInterface
 
     /// <summary>
     /// Reads an event like {"timeInSessionMilli":N,"eventAtTime":{"CaseName":[...]}}. The settings
-    /// text is the first argument of a BotSettingsChangedEvent.
+    /// text is the first argument of a BotSettingsChangedEvent. A settings event issues the first of
+    /// its start tasks, and each completed task issues the next one.
     /// </summary>
     static StandInBotState ApplyEvent(StandInBotState state, JsonElement agentEvent)
     {
@@ -117,13 +120,20 @@ class StandInBotProcess : IDisposableProcessWithStringInterface
                 eventAtTime.Name is "BotSettingsChangedEvent" ? eventAtTime.Value[0].GetString() : state.settingsText,
             lastEventCaseName = eventAtTime.Name,
             lastEventTimeInSessionMilli = agentEvent.GetProperty("timeInSessionMilli").GetInt64(),
+            startTasksIssuedCount =
+                eventAtTime.Name switch
+                {
+                    "BotSettingsChangedEvent" => 1,
+                    "TaskCompletedEvent" => state.startTasksIssuedCount + 1,
+                    _ => state.startTasksIssuedCount,
+                },
         };
     }
 
     /// <summary>
     /// FinishSession when the settings text is "finish", else ContinueSession with the status text,
-    /// a notify time one second after the latest event, and the start tasks that a settings event
-    /// carries as a JSON array.
+    /// a notify time one second after the latest event, and the start task that the settings text
+    /// (a JSON array of start tasks) holds at the place this event issues.
     /// </summary>
     static JsonElement BotResponse(StandInBotState state) =>
         JsonSerializer.SerializeToElement(
@@ -141,8 +151,12 @@ class StandInBotProcess : IDisposableProcessWithStringInterface
                     {
                         ["statusText"] = StatusText(state),
                         ["startTasks"] =
-                            (state.lastEventCaseName is "BotSettingsChangedEvent" ? JsonArrayOrNull(state.settingsText) : null)
-                            ?? new JsonArray(),
+                            state.lastEventCaseName is "BotSettingsChangedEvent" or "TaskCompletedEvent" &&
+                            JsonArrayOrNull(state.settingsText)?.ElementAtOrDefault(state.startTasksIssuedCount - 1) is { } startTask
+                            ?
+                            new JsonArray(startTask.DeepClone())
+                            :
+                            new JsonArray(),
                         ["notifyWhenArrivedAtTime"] = new JsonObject
                         {
                             ["Just"] = new JsonArray(

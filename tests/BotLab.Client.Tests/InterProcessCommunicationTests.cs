@@ -45,7 +45,8 @@ public class InterProcessCommunicationTests
         var state = new InterProcessCommunicationState(
             listeningPortsOfThisProcess: () => ports,
             selfBaseAddressFromPort: p => "http://localhost:" + p + "/api/local-ipc",
-            new InstanceContactInfo(Environment.ProcessId, port, "test-version", timeOfStartUtc));
+            new InstanceContactInfo(Environment.ProcessId, port, "test-version", timeOfStartUtc),
+            runningBot: () => false);
         var builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
         var app = builder.Build();

@@ -418,7 +418,8 @@ public class ClientHttpApi : IAsyncDisposable
                     Environment.ProcessId,
                     httpPort,
                     ClientProgram.ClientVersionId,
-                    DateTimeOffset.UtcNow));
+                    DateTimeOffset.UtcNow),
+                runningBot: () => playSession is { FinishReason: null });
 
 
         // Map accepts every HTTP method: POST with a JSON body goes to PostRequest, and any other

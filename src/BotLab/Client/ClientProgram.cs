@@ -38,6 +38,16 @@ public static partial class ClientProgram
             appClosedCancellation.Cancel();
         };
 
+        // A termination signal stops the program the same way.
+        using var terminationSignal =
+            System.Runtime.InteropServices.PosixSignalRegistration.Create(
+                System.Runtime.InteropServices.PosixSignal.SIGTERM,
+                signalContext =>
+                {
+                    signalContext.Cancel = true;
+                    appClosedCancellation.Cancel();
+                });
+
         var clientHttpApi = StartClientHttpApi(
             windowSetTitle: title => Console.WriteLine("Window title: " + title),
             appClosedCancellationToken: appClosedCancellation.Token,
@@ -50,7 +60,7 @@ public static partial class ClientProgram
 
         clientHttpApi.DisposeAsync().AsTask().Wait();
 
-        ProcessLog.CloseLogFile(["Stopped by Ctrl+C"]);
+        ProcessLog.CloseLogFile(["Stopped by Ctrl+C or a termination signal"]);
     }
 
     /// <summary>
@@ -68,7 +78,7 @@ public static partial class ClientProgram
     /// <summary>
     /// Starts the GUI server with the shipped GUI page, no start arguments and no bundled bots.
     /// </summary>
-    static ClientHttpApi StartClientHttpApi(
+    internal static ClientHttpApi StartClientHttpApi(
         Action<string> windowSetTitle,
         CancellationToken appClosedCancellationToken,
         Func<string?> importArtifactPath,

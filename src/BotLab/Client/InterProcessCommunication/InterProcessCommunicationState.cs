@@ -20,12 +20,13 @@ namespace BotLab.Client.InterProcessCommunication;
 
 /// <summary>
 /// listeningPortsOfThisProcess gives the ports to ask in a search; selfBaseAddressFromPort turns a
-/// port into the address of the IPC route there.
+/// port into the address of the IPC route there; runningBot tells whether this instance runs a bot.
 /// </summary>
 public class InterProcessCommunicationState(
     Func<IEnumerable<int>> listeningPortsOfThisProcess,
     Func<int, string> selfBaseAddressFromPort,
-    InstanceContactInfo selfContactInfo) : IInputFocusScheduling
+    InstanceContactInfo selfContactInfo,
+    Func<bool> runningBot) : IInputFocusScheduling
 {
     private static readonly HttpClient httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
 
@@ -42,11 +43,8 @@ public class InterProcessCommunicationState(
     private static TimeSpan RemoteTransportTimeAllowance => TimeSpan.FromSeconds(2);
 
     /// <summary>
-    /// The instance knows of a bot only through its focus requests: it reports a running bot after
-    /// a request in the last minute, and focus required soon after a request in the last 10 seconds.
+    /// Focus counts as required soon after a focus request in the last 10 seconds.
     /// </summary>
-    private static TimeSpan RunningBotFocusRequestAge => TimeSpan.FromMinutes(1);
-
     private static TimeSpan RequiringInputFocusSoonFocusRequestAge => TimeSpan.FromSeconds(10);
 
     private readonly SemaphoreSlim inputFocus = new(1, 1);
@@ -71,7 +69,7 @@ public class InterProcessCommunicationState(
     /// </summary>
     public GetRequestResponse GetRequest() =>
         new(contactInfo: selfContactInfo,
-            runningBot: InputFocusRequestedWithin(RunningBotFocusRequestAge),
+            runningBot: runningBot(),
             requiringInputFocusSoon: InputFocusRequestedWithin(RequiringInputFocusSoonFocusRequestAge));
 
     private bool InputFocusRequestedWithin(TimeSpan age) =>
