@@ -28,7 +28,6 @@ public static class LoadFromGitHubOrGitLab
     public record LoadFromUrlSuccess(
         TreeNodeWithStringPath tree,
         string urlInFirstParentCommitWithSameValueAtThisPath,
-        Commit rootCommit,
         Commit firstParentCommitWithSameTree);
 
     /// <summary>
@@ -91,10 +90,8 @@ public static class LoadFromGitHubOrGitLab
                                 string.Join('/', segments.Select((segment, index) => index == refIndex ? firstCommitHash : segment));
 
                             return
-                                LoadCommit(rootCommitHash)
-                                .AndThen(rootCommit =>
-                                    LoadCommit(firstCommitHash)
-                                    .Map(firstCommit => new LoadFromUrlSuccess(tree, firstCommitUrl, rootCommit, firstCommit)));
+                                LoadCommit(firstCommitHash)
+                                .Map(firstCommit => new LoadFromUrlSuccess(tree, firstCommitUrl, firstCommit));
                         }))));
     }
 

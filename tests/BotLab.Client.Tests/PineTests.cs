@@ -116,14 +116,13 @@ public class PineTests
         Git(repository, "commit", "-q", "-m", "second");
         Environment.SetEnvironmentVariable("BOTLAB_GIT_HOSTING_ROOT", root);
 
-        var loaded = LoadFromGitHubOrGitLab.LoadFromUrl("https://github.com/owner/repo/tree/main/bot").Extract(err => throw new Exception(err));
+        var loaded = LoadFromGitHubOrGitLab.LoadFromUrl("https://example.com/owner/repo/tree/main/bot").Extract(err => throw new Exception(err));
 
         Assert.Equal(Hash(Tree(("Bot.elm", "a"), ("src/Main.elm", "b"))), Hash(loaded.tree));
-        Assert.Equal("second", loaded.rootCommit.content.message);
         Assert.Equal(new LoadFromGitHubOrGitLab.Commit(firstCommit,
             new("first", new("Tester", "t@example.org"))), loaded.firstParentCommitWithSameTree);
-        Assert.Equal("https://github.com/owner/repo/tree/" + firstCommit + "/bot", loaded.urlInFirstParentCommitWithSameValueAtThisPath);
+        Assert.Equal("https://example.com/owner/repo/tree/" + firstCommit + "/bot", loaded.urlInFirstParentCommitWithSameValueAtThisPath);
         Assert.IsType<Result<string, LoadFromGitHubOrGitLab.LoadFromUrlSuccess>.Err>(
-            LoadFromGitHubOrGitLab.LoadFromUrl("https://gitlab.com/owner/repo/-/tree/main/missing"));
+            LoadFromGitHubOrGitLab.LoadFromUrl("https://example.com/owner/repo/-/tree/main/missing"));
     }
 }
