@@ -5,7 +5,6 @@
  */
 using Pine;
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -130,16 +129,6 @@ public class ClientProgramTests
 
         Assert.Equal("SimulationCompleteFinishReason", FinishReason(finished));
         Assert.StartsWith("events received: " + recordedCount + ", settings: a=1,", BotStatusText(finished));
-    }
-
-    static string Git(string directory, params string[] arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("git",
-            ["-C", directory, "-c", "user.name=Tester", "-c", "user.email=t@example.org", .. arguments]) { RedirectStandardOutput = true })!;
-        var output = process.StandardOutput.ReadToEnd().Trim();
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-        return output;
     }
 
     [Fact]

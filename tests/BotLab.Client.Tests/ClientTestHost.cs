@@ -45,6 +45,19 @@ static class ClientTestHost
         Directory.CreateDirectory(Path.Combine(runDirectory, Guid.NewGuid().ToString("N")[..12])).FullName;
 
     /// <summary>
+    /// Runs git in the folder as a committer of its own; gives the trimmed output.
+    /// </summary>
+    public static string Git(string directory, params string[] arguments)
+    {
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git",
+            ["-C", directory, "-c", "user.name=Tester", "-c", "user.email=t@example.org", .. arguments]) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd().Trim();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return output;
+    }
+
+    /// <summary>
     /// Starts the GUI server as Main does, through ClientProgram.StartClientHttpApi.
     /// </summary>
     public static ClientHttpApi StartApi(

@@ -3,7 +3,6 @@
  * store, and loading from a git hosting address (a local repository).
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -11,6 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Pine;
 using Xunit;
+using static BotLab.Client.Tests.ClientTestHost;
 
 namespace BotLab.Client.Tests;
 
@@ -37,9 +37,6 @@ public class PineTests
 
     static string Hash(TreeNodeWithStringPath tree) =>
         CommonConversion.StringBase16(PineValueHashTree.ComputeHashNotSorted(tree));
-
-    static string TempDirectory() =>
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pine-test-" + Guid.NewGuid())).FullName;
 
     [Fact]
     public void Choice_type_json_round_trips_with_default_and_web_options()
@@ -88,16 +85,6 @@ public class PineTests
         Assert.Equal(["session/logs/a.jsonl", "top.txt"], store.ListFiles().Select(path => string.Join('/', path)).Order());
         Assert.Equal("xy"u8.ToArray(), ((IFileStoreReader)store).ForSubdirectory("session").GetFileContent(["logs", "a.jsonl"])?.ToArray());
         Assert.Null(store.GetFileContent(["missing"]));
-    }
-
-    static string Git(string directory, params string[] arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("git",
-            ["-C", directory, "-c", "user.name=Tester", "-c", "user.email=t@example.org", .. arguments]) { RedirectStandardOutput = true })!;
-        var output = process.StandardOutput.ReadToEnd().Trim();
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-        return output;
     }
 
     [Fact]
