@@ -3,6 +3,8 @@
  * route or the handler cannot take answer with an error status.
  */
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Xunit;
@@ -38,17 +40,30 @@ public class GuiRequestTests
     }
 
     [Fact]
+    public async Task Directory_listing_tells_files_from_folders_and_a_missing_folder_answers_Nothing()
+    {
+        await using var api = StartApi();
+        var directory = TempDirectory();
+        File.WriteAllText(Path.Combine(directory, "a.txt"), "a");
+        Directory.CreateDirectory(Path.Combine(directory, "sub"));
+
+        var listed = await Request(api, "ListLocalFileSystemDirectoryContentsResponse", "ListLocalFileSystemDirectoryContentsRequest", directory);
+        var missing = await Request(api, "ListLocalFileSystemDirectoryContentsResponse", "ListLocalFileSystemDirectoryContentsRequest", Path.Combine(directory, "none"));
+
+        var entries = listed[0]!["Just"]![0]!.AsArray().ToDictionary(e => e!["path"]!.ToJsonString(), e => CaseName(e!["content"]));
+        Assert.Equal(new Dictionary<string, string> { ["[\"a.txt\"]"] = "FileDirectoryContent", ["[\"sub\"]"] = "DirectoryDirectoryContent" }, entries);
+        Assert.Equal("Nothing", CaseName(missing[0]));
+    }
+
+    [Fact]
     public async Task Messages_that_cannot_be_handled_answer_with_an_error_status()
     {
         await using var api = StartApi();
 
-        // A case that ClientHttpApi does not handle, an unknown case, and a body that is not JSON.
-        using var notHandled = await PostRaw(api, Msg("ListLocalFileSystemDirectoryContentsRequest", "/").ToJsonString());
+        // An unknown case, and a body that is not JSON.
         using var unknown = await PostRaw(api, Msg("NoSuchMessage").ToJsonString());
         using var notJson = await PostRaw(api, Msg("ListArtifactNames").ToJsonString(), contentType: "text/plain");
 
-        Assert.Equal(514, (int)notHandled.StatusCode);
-        Assert.Contains("NotImplementedException", await notHandled.Content.ReadAsStringAsync());
         Assert.Equal(514, (int)unknown.StatusCode);
         Assert.Equal(HttpStatusCode.UnsupportedMediaType, notJson.StatusCode);
     }

@@ -601,6 +601,9 @@ public class ClientHttpApi : IAsyncDisposable
             MessageFromElmApp.StoreClientSettingsRequest request =>
             MessageFromElmAppStoreClientSettings(request),
 
+            MessageFromElmApp.ListLocalFileSystemDirectoryContentsRequest request =>
+            MessageFromElmAppListLocalFileSystemDirectoryContents(request),
+
             MessageFromElmApp.Install =>
             MessageFromElmAppInstall(),
 
