@@ -101,7 +101,7 @@ public static partial class ClientProgram
     /// The program's folder under the user's local application data (on Linux under XDG_DATA_HOME).
     /// </summary>
     public static string LocalAppDataBotLabDirectoryPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BotLab");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BotLab");
 
     /// <summary>
     /// A new search for other running instances begins at most this often.
