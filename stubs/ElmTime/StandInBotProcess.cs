@@ -1,8 +1,8 @@
 /*
  * Stand-in for a bot process that the outside runtime would run from compiled Elm code. No Elm
  * compiler can be had here, so this process ignores the bot's code and answers the state-shim
- * requests itself, as a small bot driven by its settings text (see "The ElmTime stand-in bot" in
- * DESIGN.md).
+ * requests itself, as a small bot driven by its settings text (see "Stand-ins under `stubs/`" in
+ * the README).
  */
 
 using System;
