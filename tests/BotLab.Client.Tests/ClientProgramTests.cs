@@ -122,13 +122,16 @@ public class ClientProgramTests
         await RunRecordedSession(api, botFiles, recordedId, "a=1", status => BotStatusText(status).Contains("TimeArrivedEvent"));
         var recordedCount = (int)(await LoadSummary(api, recordedId))["agentEventsCount"]!;
         var replayId = NewSessionId();
+        // A path relative to the working directory, as a user may type it.
+        var relativePath = Directory.CreateSymbolicLink("recording-" + recordedId, RecordingDirectory(recordedId)).Name;
 
         Ok(await StartSession(api, botFiles, replayId, "",
-            environment: Msg("FromPathAgentEnvironment", RecordingDirectory(recordedId), new JsonObject())));
+            environment: Msg("FromPathAgentEnvironment", relativePath, new JsonObject())));
         var finished = await PollStatus(api, replayId, status => FinishReason(status) is not null);
 
         Assert.Equal("SimulationCompleteFinishReason", FinishReason(finished));
         Assert.StartsWith("events received: " + recordedCount + ", settings: a=1,", BotStatusText(finished));
+        Directory.Delete(relativePath);
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 /*
  * Tests of play sessions with the stand-in bot through the GUI route: a live session and its
  * controls, its recording read back and exported, the bot's settings and tasks, volatile
- * processes, and the finish reasons.
+ * processes, and the finish reasons; and the metrics read from a bot's status text.
  */
 using Pine;
 using System;
@@ -48,6 +48,12 @@ public class PlaySessionTests
         var ended = Event(await Post(api, Msg("EndPlaySession")), "PlaySessionStatus")[0]!["Just"]![0]!["status"]!;
         Assert.Equal("UserStoppedFinishReason", FinishReason(ended));
     }
+
+    [Fact]
+    public void Status_text_metrics_keep_a_decimal_value_whole_and_end_a_value_at_a_sentence_period() =>
+        Assert.Equal(
+            new PlaySession.SimplePerformanceMetric[] { new("fuel", "40.5%"), new("speed", "12 km/h"), new("state", "idle") },
+            PlaySession.SimplePerformanceMetric.ParsePerformanceMetricsFromStatusText("fuel: 40.5%, speed: 12 km/h\nstate: idle. next"));
 
     [Fact]
     public async Task Recorded_session_is_listed_and_its_summary_and_events_load_back()

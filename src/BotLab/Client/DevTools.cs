@@ -65,7 +65,7 @@ public static class DevTools
                 fileName => Path.GetRelativePath(sourcePath, fileName),
                 fileName => (Func<byte[]>)(() =>
                 {
-                    var fullPath = Path.Combine(sourcePath, fileName);
+                    var fullPath = fileName;
                     // Runs whenever the cache lacks this file, which includes the first access and
                     // any access after the file was evicted.
                     userInterface.WriteLine("Cache miss: Loading file " + fullPath + " from file system.");

@@ -108,14 +108,22 @@ public class ProcessLog
 
         if (flush)
         {
-            fileStream.Flush();
+            lock (_lock)
+            {
+                fileStream.Flush();
+            }
             flushStopwatch.Restart();
         }
         else
         {
             System.Threading.Tasks.Task.Run(() =>
             {
-                fileStream.Flush();
+                // Skipped once Close has closed the stream.
+                lock (_lock)
+                {
+                    if (fileStream.CanWrite)
+                        fileStream.Flush();
+                }
                 flushStopwatch.Stop();
             });
         }
@@ -130,7 +138,10 @@ public class ProcessLog
             foreach (var entry in lastEntries)
                 AppendLogEntry(entry, flush: false);
 
-        fileStream.Flush();
-        fileStream.Close();
+        lock (_lock)
+        {
+            fileStream.Flush();
+            fileStream.Close();
+        }
     }
 }

@@ -281,8 +281,12 @@ public partial class WindowsForPlayerControl : UserControl, IWindowsForPlayer, I
             (windowIdAndRef) =>
             windowIdAndRef.webBrowserWindow.SetZoomFactorOnWebView(zoomFactor)
             .ContinueWith(task =>
-            Result<InvokeMethodOnWindowError, InvokeMethodOnWindowOk>.ok(
-                new InvokeMethodOnWindowOk.InvokeMethodOnWindowResultWithoutValue())));
+            {
+                // Rethrows a fault or cancellation of the zoom change instead of reporting success.
+                task.GetAwaiter().GetResult();
+                return Result<InvokeMethodOnWindowError, InvokeMethodOnWindowOk>.ok(
+                    new InvokeMethodOnWindowOk.InvokeMethodOnWindowResultWithoutValue());
+            }));
     }
 
     public void RemoveAllWindows()

@@ -1969,12 +1969,12 @@ public class PlaySessionWithBot : IDisposable
     IProcessStoreWriter processStoreWriter { init; get; }
 
     /// <summary>
-    /// Releases the recording store only; helper processes and the bot process are not touched
-    /// here.
+    /// Releases the recording store and the bot process; helper processes are not touched here.
     /// </summary>
     public void Dispose()
     {
         eventStore?.Dispose();
+        process?.Dispose();
     }
 
     /// <summary>

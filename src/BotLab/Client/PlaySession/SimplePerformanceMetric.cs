@@ -18,7 +18,7 @@ public record SimplePerformanceMetric(string label, string value)
         var matches =
             Regex.Matches(
                 statusText,
-                @"(?<label>([\d\w\/_²³%]+([ ][\d\w\/_²³%]+)*))\:(?<value>[ ]*[\d\w\/_²³%]+([ ][\d\w\/_²³%]+)*\s*)(?=($|[,\n\r]|\s{2}|(\.(?<!\d))))");
+                @"(?<label>([\d\w\/_²³%]+([ ][\d\w\/_²³%]+)*))\:(?<value>[ ]*([\d\w\/_²³%]|(?<=\d)\.)+([ ]([\d\w\/_²³%]|(?<=\d)\.)+)*\s*)(?=($|[,\n\r]|\s{2}|((?<!\d)\.)))");
 
         foreach (var match in matches.OfType<Match>())
         {
