@@ -43,7 +43,7 @@ public class InterProcessCommunicationTests
     {
         var port = FreePort();
         var state = new InterProcessCommunicationState(
-            listeningPortsOfThisProcess: () => ports,
+            occupiedPorts: () => ports,
             selfBaseAddressFromPort: p => "http://localhost:" + p + "/api/local-ipc",
             new InstanceContactInfo(Environment.ProcessId, port, "test-version", timeOfStartUtc),
             runningBot: () => false);

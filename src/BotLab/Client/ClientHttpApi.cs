@@ -155,10 +155,6 @@ public class ClientHttpApi : IAsyncDisposable
             {
                 var loadArtifactOk = EventToElmApp.LoadArtifactOk.FromTree(bundledBotTree);
 
-                // Requires an artifact id of at least 10 characters; a shorter one throws from the
-                // range slice.
-                var id = "bundled-bot-" + loadArtifactOk.artifactId[..10];
-
                 PrepareBotTaskFromCacheOrStartNew(bundledBotTree);
 
                 return new EventToElmApp.LoadedBundledBot(
@@ -278,7 +274,7 @@ public class ClientHttpApi : IAsyncDisposable
                         var fileContent = foundSession.exportSessionZipArchive();
 
                         return Results.File(
-                            foundSession.exportSessionZipArchive(),
+                            fileContent,
                             contentType: "application/zip",
                             fileDownloadName: "session-recording-" + sessionName + ".zip");
                     });
@@ -412,7 +408,7 @@ public class ClientHttpApi : IAsyncDisposable
         // other instances may listen; each one is turned into an IPC URL by the second lambda.
         this.interProcessCommunication =
             new InterProcessCommunication.InterProcessCommunicationState(
-                listeningPortsOfThisProcess: () => GetFreeNetworkPortInRange(portMinimum: DefaultHttpPortBase, portMaximum: DefaultHttpPortBase + 1000).Item2,
+                occupiedPorts: () => GetFreeNetworkPortInRange(portMinimum: DefaultHttpPortBase, portMaximum: DefaultHttpPortBase + 1000).occupied,
                 selfBaseAddressFromPort: (httpPort) => "http://localhost:" + httpPort + InterProcessCommunicationRoutePrefix,
                 new InterProcessCommunication.InstanceContactInfo(
                     Environment.ProcessId,
@@ -478,7 +474,7 @@ public class ClientHttpApi : IAsyncDisposable
                             ImmutableList.ToImmutableList(
                                 searchSuccess.Value
                                 .GetInstancesWithValidResponse()
-                                .Where(instance => instance.Item2.processId != searchSuccess.Value.selfContactInfo.processId)
+                                .Where(instance => instance.contactInfo.processId != searchSuccess.Value.selfContactInfo.processId)
                                 .Select(InputFocusSchedulingTracking.LocalBotLabInstanceInfo));
 
                         var schedulingInstance =
@@ -554,7 +550,7 @@ public class ClientHttpApi : IAsyncDisposable
         // not only TCP listeners.
         var occupiedPorts =
             ImmutableHashSet.ToImmutableHashSet(
-                tcpListeners.Concat(udpListeners).Select(tcpListener => tcpListener.Port)
+                tcpListeners.Concat(udpListeners).Select(listener => listener.Port)
                 .Concat(tcpConnections.Select(tcpConnection => tcpConnection.LocalEndPoint.Port)));
 
         // Without a maximum, the scan runs up to 65535.
@@ -572,13 +568,13 @@ public class ClientHttpApi : IAsyncDisposable
                 "No free port found in range from " + portMinimum + " to " + portMaximumLimit);
         }
 
-        var workedPort = freePorts.First();
+        var freePort = freePorts.First();
 
         // With a null maximum, the lifted comparison is false, so no upper cut applies; every port
         // is at most 65535 anyway, so the result matches the default limit.
         var occupied = occupiedPorts.Where(port => port >= portMinimum && !(port > portMaximum));
 
-        return (workedPort, occupied.ToImmutableHashSet());
+        return (freePort, occupied.ToImmutableHashSet());
     }
 
     /// <summary>
@@ -718,9 +714,7 @@ public class ClientHttpApi : IAsyncDisposable
     {
         var fileSystemDirectoryContent = ListLocalFileSystemDirectoryContents(request.DirectoryPath);
 
-        var responseEvents = new EventToElmApp[] { new EventToElmApp.ListLocalFileSystemDirectoryContentsResponse(Maybe.NothingFromNull(fileSystemDirectoryContent)) };
-
-        return responseEvents;
+        return new EventToElmApp[] { new EventToElmApp.ListLocalFileSystemDirectoryContentsResponse(Maybe.NothingFromNull(fileSystemDirectoryContent)) };
     }
 
     /// <summary>
@@ -739,7 +733,7 @@ public class ClientHttpApi : IAsyncDisposable
         var directoryEntries =
             new List<EventToElmApp.ContentWithFilePath<EventToElmApp.FileSystemDirectoryContent>>();
 
-        foreach (var s in System.IO.Directory.EnumerateFileSystemEntries(directoryPath, "*", SearchOption.TopDirectoryOnly)
+        foreach (var directoryEntry in System.IO.Directory.EnumerateFileSystemEntries(directoryPath, "*", SearchOption.TopDirectoryOnly)
             .Select(entry =>
                 new EventToElmApp.ContentWithFilePath<EventToElmApp.FileSystemDirectoryContent>(
                     System.IO.Path.GetRelativePath(directoryPath, entry).Replace('\\', '/').Split('/'),
@@ -747,7 +741,7 @@ public class ClientHttpApi : IAsyncDisposable
                     new EventToElmApp.FileSystemDirectoryContent.FileDirectoryContent() :
                     new EventToElmApp.FileSystemDirectoryContent.DirectoryDirectoryContent())))
         {
-            directoryEntries.Add(s);
+            directoryEntries.Add(directoryEntry);
         }
 
         return directoryEntries;
@@ -776,9 +770,9 @@ public class ClientHttpApi : IAsyncDisposable
     /// </summary>
     public static Reactor.AppSourceStruct? LastPublicProgramSourceFromTreeHash(string treeHash)
     {
-        LastPublicProgramSourceFromTreeHashDict.TryGetValue(treeHash, out var getStructResult);
+        LastPublicProgramSourceFromTreeHashDict.TryGetValue(treeHash, out var source);
 
-        return getStructResult;
+        return source;
     }
 
     /// <summary>
@@ -952,17 +946,17 @@ public class ClientHttpApi : IAsyncDisposable
     IEnumerable<EventToElmApp> MessageFromElmAppConfirmPlaySessionNotFinished(
         MessageFromElmApp.ConfirmPlaySessionNotFinished confirmPlaySessionNotFinished)
     {
-        var loadedOnlineSession = playSession;
+        var currentPlaySession = playSession;
 
-        if (loadedOnlineSession?.sessionCustomName != confirmPlaySessionNotFinished.SessionId)
+        if (currentPlaySession?.sessionCustomName != confirmPlaySessionNotFinished.SessionId)
         {
-            loadedOnlineSession?.Dispose();
+            currentPlaySession?.Dispose();
 
             return MessageFromElmAppGetPlaySessionStatus();
         }
         else
         {
-            loadedOnlineSession?.uiConfirmedNotFinishedLastTime.Restart();
+            currentPlaySession?.uiConfirmedNotFinishedLastTime.Restart();
 
             return MessageFromElmAppGetPlaySessionStatus();
         }
@@ -1421,9 +1415,9 @@ public class ClientHttpApi : IAsyncDisposable
     {
         var artifactNames = new List<string>();
 
-        foreach (var sourcePath in ListArtifactPaths().Select(sourcePath => System.IO.Path.GetFileName(sourcePath)))
+        foreach (var artifactName in ListArtifactPaths().Select(sourcePath => System.IO.Path.GetFileName(sourcePath)))
         {
-            artifactNames.Add(sourcePath);
+            artifactNames.Add(artifactName);
         }
 
         return artifactNames;

@@ -19,11 +19,11 @@ using System.Threading.Tasks;
 namespace BotLab.Client.InterProcessCommunication;
 
 /// <summary>
-/// listeningPortsOfThisProcess gives the ports to ask in a search; selfBaseAddressFromPort turns a
+/// occupiedPorts gives the ports to ask in a search; selfBaseAddressFromPort turns a
 /// port into the address of the IPC route there; runningBot tells whether this instance runs a bot.
 /// </summary>
 public class InterProcessCommunicationState(
-    Func<IEnumerable<int>> listeningPortsOfThisProcess,
+    Func<IEnumerable<int>> occupiedPorts,
     Func<int, string> selfBaseAddressFromPort,
     InstanceContactInfo selfContactInfo,
     Func<bool> runningBot) : IInputFocusScheduling
@@ -148,7 +148,7 @@ public class InterProcessCommunicationState(
 
         try
         {
-            var testedPorts = await Task.WhenAll(listeningPortsOfThisProcess().Select(TestInstanceHttpPortAsync));
+            var testedPorts = await Task.WhenAll(occupiedPorts().Select(TestInstanceHttpPortAsync));
 
             var schedulingInstance =
                 testedPorts
