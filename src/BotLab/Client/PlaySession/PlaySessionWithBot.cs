@@ -84,7 +84,7 @@ public class PlaySessionWithBot : IDisposable
     /// Cancelled when the session finishes, so that task work started with its token can observe
     /// the end of the session.
     /// </summary>
-    readonly CancellationTokenSource appSessionTaskCancellationToken = new();
+    readonly CancellationTokenSource appSessionTaskCancellationTokenSource = new();
 
     /// <summary>
     /// Bot-started tasks still being tracked, keyed by the StartTask that requested them.
@@ -213,10 +213,10 @@ public class PlaySessionWithBot : IDisposable
                     return
                     BotProgramCode.GetLoweredProgramCodeToRun(botCodeTree)
                     .MapError(error => "Failed compiling the bot program code: " + error)
-                    .Map(loweredBotCodeResult =>
+                    .Map(loweredBotCode =>
                     {
                         var loweredBotCodeFiles =
-                            ImmutableList.ToImmutableList(loweredBotCodeResult.EnumerateBlobsTransitive());
+                            ImmutableList.ToImmutableList(loweredBotCode.EnumerateBlobsTransitive());
 
                         return
                         ProcessFromElm019Code.ProcessFromElmCodeFiles(
@@ -295,20 +295,20 @@ public class PlaySessionWithBot : IDisposable
         bool? detailedSessionRecording,
         Func<Func<string, string>, Func<string, string>>? override_request_to_botlab_agent_host = null)
     {
-        // The replay iterator is materialized into an immutable list here, so it is enumerated
+        // The startup iterator is materialized into an immutable list here, so it is enumerated
         // exactly once and the queue built from it later sees fixed events.
-        IEnumerable<AgentEvent> eventsFromEnvironmentProgram =
+        IEnumerable<AgentEvent> initialAgentEvents =
             environmentProgram is not null
             ?
             environmentProgram.agentEvents
             :
             ImmutableList.ToImmutableList(
-                getReplayAgentEvents()
+                getLiveRunStartupAgentEvents()
                 .Select(agentEventAtTime => new AgentEvent(0, agentEventAtTime)));
 
         // Lazy sequence that yields the live-run startup events in order: settings first, then the
         // planned duration.
-        IEnumerable<AgentEventAtTime> getReplayAgentEvents()
+        IEnumerable<AgentEventAtTime> getLiveRunStartupAgentEvents()
         {
             // A null settings string is sent to the bot as an empty string.
             yield return new AgentEventAtTime.BotSettingsChangedEvent(botSettings ?? "");
@@ -328,7 +328,7 @@ public class PlaySessionWithBot : IDisposable
             sessionLengthLimit,
             environmentProgram,
             getFileFromHashSHA256,
-            eventsFromEnvironmentProgram,
+            initialAgentEvents,
             detailedSessionRecording: detailedSessionRecording,
             keyToStartOnlineSession,
             override_request_to_botlab_agent_host: override_request_to_botlab_agent_host);
@@ -742,7 +742,7 @@ public class PlaySessionWithBot : IDisposable
 
         FinishReason = finishReason;
 
-        appSessionTaskCancellationToken.Cancel();
+        appSessionTaskCancellationTokenSource.Cancel();
 
         // Loops until the store's queue is empty, reducing and storing in batches each time, so
         // the recording covers every processed event.
@@ -848,7 +848,7 @@ public class PlaySessionWithBot : IDisposable
                 {
                     // A successful transport reply without a success payload still counts as a
                     // failure to acquire.
-                    if (ok.success is not { } acquireInputFocusSuccess)
+                    if (ok.success is not { } requestInputFocusSuccess)
                     {
                         return failedToAcquireInputFocus(
                             "Response field success is null");
@@ -856,11 +856,11 @@ public class PlaySessionWithBot : IDisposable
 
                     try
                     {
-                        lastAcquireInputFocusSuccess = acquireInputFocusSuccess.acquireInputFocusSuccess;
+                        lastAcquireInputFocusSuccess = requestInputFocusSuccess.acquireInputFocusSuccess;
 
                         acquiredInputFocusLogEntry = new PlaySessionLogEntry.AcquiredInputFocusStructure(
                                 agentTaskId,
-                                acquireInputFocusSuccess.acquireInputFocusSuccess,
+                                requestInputFocusSuccess.acquireInputFocusSuccess,
                                 acquireBeginMachineTimeMilli);
 
                         var acquireElapsedMilliseconds = acquireStopwatch.ElapsedMilliseconds;
@@ -893,7 +893,7 @@ public class PlaySessionWithBot : IDisposable
                         var startReleaseMachineTime =
                             (long)MachineClock.GetMachineRelativeTime().TotalMilliseconds;
 
-                        acquireInputFocusSuccess.releaseInputFocus();
+                        requestInputFocusSuccess.releaseInputFocus();
 
                         var releaseEndMachineTime =
                             (long)MachineClock.GetMachineRelativeTime().TotalMilliseconds;
@@ -958,7 +958,7 @@ public class PlaySessionWithBot : IDisposable
             var stateBefore =
                 LastBotStep?.Core.StateAfterEvent ?? PlaySessionStateUpdatedWithAgentEvent.Init;
 
-            var result =
+            return
                 ProcessAgentEvent(
                     agentEvent,
                     process,
@@ -995,8 +995,6 @@ public class PlaySessionWithBot : IDisposable
 
                     return stepReport;
                 });
-
-            return result;
         }
         catch (Exception exception)
         {
@@ -1082,7 +1080,7 @@ public class PlaySessionWithBot : IDisposable
 
                     // Integer average with truncation. For example, previous sizes 100 and 200
                     // plus a new 301 sum to 601, and 601 / 3 gives 200.
-                    resultingStateSizeMovingAverage = (int)sample.Sum() / sample.Count;
+                    resultingStateSizeMovingAverage = sample.Sum() / sample.Count;
                 }
 
                 // The event and the shim exchange are queued for reduction and storage. The
@@ -1099,9 +1097,9 @@ public class PlaySessionWithBot : IDisposable
                         fromOk: _ => (string?)null);
 
                 // The size reported here is the length of the serialized request string.
-                var agentResponseSerializeSize = processFromHostRequestOk.serializedRequest.Length;
+                var serializedRequestLength = processFromHostRequestOk.serializedRequest.Length;
 
-                var agentResponseSerializeDuration = processFromHostRequestOk.serializeTimeInMilliseconds;
+                var serializeRequestTimeInMilliseconds = processFromHostRequestOk.serializeTimeInMilliseconds;
 
                 var stateAfter =
                     stateBefore with
@@ -1116,8 +1114,8 @@ public class PlaySessionWithBot : IDisposable
                     StateAfterEvent: stateAfter,
                     Recording:
                     new PlaySessionLogEntry.ProcessAgentEventRecordingReportStruct(
-                        serializeRequestTimeInMilliseconds: agentResponseSerializeDuration,
-                        serializedRequestLength: agentResponseSerializeSize,
+                        serializeRequestTimeInMilliseconds: serializeRequestTimeInMilliseconds,
+                        serializedRequestLength: serializedRequestLength,
                         processEventTimeInMilliseconds: processingDurationMilliseconds,
                         estimatedSerializedStateLength: resultingStateSize,
                         estimateSerializedStateLengthTimeInMilliseconds: (int)sizeEstimateStopwatch.ElapsedMilliseconds,
@@ -1162,7 +1160,7 @@ public class PlaySessionWithBot : IDisposable
                     var botTask =
                         PerformAgentTaskAndEnqueueEvent(
                             botResponseStartTask,
-                            appSessionTaskCancellationToken.Token);
+                            appSessionTaskCancellationTokenSource.Token);
 
                     // A StartTask requested again replaces the earlier tracked entry.
                     activeBotTasks[botResponseStartTask] = botTask;
@@ -1622,7 +1620,7 @@ public class PlaySessionWithBot : IDisposable
                         lastUpdateSessionRequestToReactorTimeInSeconds =
                             runSessionClockElapsedSeconds;
 
-                        ContinueOnlineSessionAttemptResult requestToContinueSessionAsync()
+                        ContinueOnlineSessionAttemptResult requestToContinueSession()
                         {
                             try
                             {
@@ -1670,7 +1668,7 @@ public class PlaySessionWithBot : IDisposable
                                 attemptsToContinueOnlineSession =
                                 attemptsToContinueOnlineSession.SetItem(
                                     runSessionClockElapsedSeconds,
-                                    requestToContinueSessionAsync());
+                                    requestToContinueSession());
                             },
                             appendLogEntryOnlyIfTaskFails: false);
                     }
@@ -1683,7 +1681,7 @@ public class PlaySessionWithBot : IDisposable
 
                 var timeNow = DateTimeOffset.UtcNow;
 
-                var timeSpanSinceLastBotStep =
+                var millisecondsSinceLastBotStep =
                     timeNow.ToUnixTimeMilliseconds() - LastBotStep?.time.ToUnixTimeMilliseconds();
 
                 // Finish conditions are checked before each event, so a bot finish response or an
@@ -1741,7 +1739,7 @@ public class PlaySessionWithBot : IDisposable
                 // Also fires when no bot step exists, because the null difference fails "< 10000".
                 // For example, 12 seconds since the last step with no notify time queues a
                 // time-arrived event.
-                if (regularCheckDue() || !(timeSpanSinceLastBotStep < 10000))
+                if (regularCheckDue() || !(millisecondsSinceLastBotStep < 10000))
                 {
                     EnqueueAgentEventFromLiveRun(
                         new AgentEventAtTime.TimeArrivedEvent());
@@ -1775,10 +1773,8 @@ public class PlaySessionWithBot : IDisposable
         var startTimeInSessionMilli =
             sessionClock.ElapsedMilliseconds;
 
-        var task = StartAgentTask(startTask, cancellationToken);
-
         var taskResult =
-            await task;
+            await StartAgentTask(startTask, cancellationToken);
 
         EnqueueAgentEventFromLiveRun(
             new AgentEventAtTime.TaskCompletedEvent(
