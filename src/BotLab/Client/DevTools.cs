@@ -62,14 +62,13 @@ public static class DevTools
 
         return LoadSessionFromSourceFiles(
             filePaths.ToImmutableDictionary(
-                fileName => Path.GetRelativePath(sourcePath, fileName),
-                fileName => (Func<byte[]>)(() =>
+                filePath => Path.GetRelativePath(sourcePath, filePath),
+                filePath => (Func<byte[]>)(() =>
                 {
-                    var fullPath = fileName;
                     // Runs whenever the cache lacks this file, which includes the first access and
                     // any access after the file was evicted.
-                    userInterface.WriteLine("Cache miss: Loading file " + fullPath + " from file system.");
-                    return File.ReadAllBytes(fullPath);
+                    userInterface.WriteLine("Cache miss: Loading file " + filePath + " from file system.");
+                    return File.ReadAllBytes(filePath);
                 })),
             userInterface: userInterface);
     }
@@ -241,14 +240,14 @@ public static class DevTools
         ImmutableList<CompositionLogFileReference> FilterCompositionLogFiles(
             DateTimeOffset? dateTimeOffset)
         {
-            if (dateTimeOffset is not { } jsEntryDate)
+            if (dateTimeOffset is not { } recordTime)
             {
                 return compositionLogFiles;
             }
 
             var searchedDateTimeOffsets =
             new[] { 0, -1, +1, -2, +2 }
-            .Select(offsetMinutes => jsEntryDate + TimeSpan.FromMinutes(offsetMinutes))
+            .Select(offsetMinutes => recordTime + TimeSpan.FromMinutes(offsetMinutes))
             .ToImmutableList();
 
             var searchedStrings = searchedDateTimeOffsets.Select(time => time.ToString("yy-MM-ddTHH-mm")).ToImmutableList();
@@ -273,7 +272,7 @@ public static class DevTools
                 return Result<string, CompositionLogRecordRefFile>.ok(cachedRef);
             }
 
-            var candidateCompositionLogFiles = FilterCompositionLogFiles(dateTimeOffset).ToImmutableList();
+            var candidateCompositionLogFiles = FilterCompositionLogFiles(dateTimeOffset);
 
             foreach (var compositionLogFile in candidateCompositionLogFiles)
             {
@@ -690,7 +689,7 @@ public static class DevTools
                 new Dictionary<int, (PlaySessionLogEntry, PlaySessionLogEntry.StoreAgentEventsReportEventStruct)>();
 
             // Indexes already yielded, so an index reported again later is not returned twice.
-            var storedAgentEventReports = new HashSet<int>();
+            var yieldedEventIndexes = new HashSet<int>();
 
             foreach (var logEntryResult in logEntries)
             {
@@ -726,7 +725,7 @@ public static class DevTools
 
                 foreach (var storeAgentEventReport in storeAgentEventReportsReady)
                 {
-                    if (storedAgentEventReports.Contains(storeAgentEventReport.Key))
+                    if (yieldedEventIndexes.Contains(storeAgentEventReport.Key))
                         continue;
 
                     if (!agentEventsFromLogEntry.TryGetValue(storeAgentEventReport.Key, out var agentEventFromLogEntry))
@@ -751,7 +750,7 @@ public static class DevTools
                             },
                             agentEventResponseString: agentEventFromLogEntry.Recording?.serializedResponse));
 
-                    storedAgentEventReports.Add(storeAgentEventReport.Key);
+                    yieldedEventIndexes.Add(storeAgentEventReport.Key);
 
                     storeAgentEventReports.Remove(storeAgentEventReport.Key);
                 }
