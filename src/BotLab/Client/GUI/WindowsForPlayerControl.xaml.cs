@@ -135,24 +135,24 @@ public partial class WindowsForPlayerControl : UserControl, IWindowsForPlayer, I
     /// order.
     /// </summary>
     static Result<InvokeMethodOnWindowError, (int, OkT)> FromWindowId<OkT>(
-        ConcurrentDictionary<int, OkT> products,
+        ConcurrentDictionary<int, OkT> windows,
         string windowId)
     {
         if (!int.TryParse(windowId, out var windowIdInt))
         {
             return Result<InvokeMethodOnWindowError, (int, OkT)>.err(
                 new InvokeMethodOnWindowError.WindowNotFoundError(
-                    new InvokeMethodOnWindowError.WindowNotFoundErrorStruct([..products.Keys.Select(wid => wid.ToString())])));
+                    new InvokeMethodOnWindowError.WindowNotFoundErrorStruct([..windows.Keys.Select(wid => wid.ToString())])));
         }
 
-        if (!products.TryGetValue(windowIdInt, out var orderProduct))
+        if (!windows.TryGetValue(windowIdInt, out var window))
         {
             return Result<InvokeMethodOnWindowError, (int, OkT)>.err(
                 new InvokeMethodOnWindowError.WindowNotFoundError(
-                    new InvokeMethodOnWindowError.WindowNotFoundErrorStruct([..products.Keys.Select(wid => wid.ToString())])));
+                    new InvokeMethodOnWindowError.WindowNotFoundErrorStruct([..windows.Keys.Select(wid => wid.ToString())])));
         }
 
-        return Result<InvokeMethodOnWindowError, (int, OkT)>.ok((windowIdInt, orderProduct));
+        return Result<InvokeMethodOnWindowError, (int, OkT)>.ok((windowIdInt, window));
     }
 
     /// <summary>

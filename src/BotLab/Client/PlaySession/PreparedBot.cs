@@ -50,11 +50,11 @@ public record PreparedBot(
         // Build errors pass through unchanged; only exceptions from startProcess become "Runtime
         // exception" errors.
         return buildJavaScriptResult.AndThen(
-            buildJavaScriptResult =>
+            preparedProcess =>
             {
                 try
                 {
-                    return Result<string, IDisposableProcessWithStringInterface>.ok(buildJavaScriptResult.startProcess());
+                    return Result<string, IDisposableProcessWithStringInterface>.ok(preparedProcess.startProcess());
                 }
                 catch (Exception e)
                 {

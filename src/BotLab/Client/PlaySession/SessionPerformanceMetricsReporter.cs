@@ -187,7 +187,7 @@ public class SessionPerformanceMetricsReporter
             })
             .ToImmutableHashSet();
 
-        var texts =
+        var labelsAndValuesFoundInBotCode =
             mentionedLabelsAndValues
             .Where(label => false == int.TryParse(label, out _))
             .Where(labelFoundInBotCode)
@@ -195,11 +195,11 @@ public class SessionPerformanceMetricsReporter
 
         // First values are limited to labels present in this step and sorted by label; found
         // strings are sorted too.
-        var report = new AppStepPerformanceMetricsReport
+        return new AppStepPerformanceMetricsReport
         {
             lastStepPerformanceMetrics = stepPerformanceMetrics,
 
-            labelsFoundInAppCode = texts.OrderBy(c => c).ToImmutableList(),
+            labelsFoundInAppCode = labelsAndValuesFoundInBotCode.OrderBy(c => c).ToImmutableList(),
 
             performanceMetricsFirstValueInSession =
             performanceMetricsFirstValueInSession
@@ -211,7 +211,5 @@ public class SessionPerformanceMetricsReporter
             labelsWithValuesMonotonicallyIncreasing =
             labelsWithValuesMonotonicallyIncreasing.ToImmutableList(),
         };
-
-        return report;
     }
 }
